@@ -21,8 +21,8 @@ internal static class EngineHost
         NativeMessaging.Install();
         // warm the embedded nexo web server before Chromium issues asset requests
         NexoWebServer.EnsureDetached();
-        ThemePrefs.ApplyDarkBrowserChrome(Paths.ProfileDir);
         SeedPreferences();
+        ThemePrefs.ApplyDarkBrowserChrome(Paths.ProfileDir);
         // ready.json is refreshed before the browser starts, so the extension reads the current
         // state rather than a stale one.
         ReadyStore.Write(Diagnostics.Collect(chromeExe, Paths.ProfileDir));

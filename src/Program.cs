@@ -33,11 +33,9 @@ internal static class Program
         if (args.Length > 0 && args[0].Equals("native-host", StringComparison.OrdinalIgnoreCase))
             return NativeHost.Run();
 
-        // With no arguments, the default command is open. Anything else starting with "-",
-        // including -h and --help, gets the help text with BadArgs before the switch is reached.
+        // With no arguments, the default command is open. -h and --help reach their case; any other
+        // word starting with "-" is an unknown command and gets the help text with BadArgs.
         var cmd = args.Length == 0 ? "open" : args[0].Trim().ToLowerInvariant();
-        if (cmd.StartsWith('-'))
-            return PrintHelp(Diagnostics.BadArgs);
 
         string? url = null;
         bool json = false;
@@ -147,7 +145,7 @@ internal static class Program
                 r.TokenDetail,
                 r.ProfileDir,
                 debugOpen = RemoteDebug.IsOpen,
-                debugUrl = RemoteDebug.IsOpen ? $"http://{RemoteDebug.Host}:{RemoteDebug.Port}" : "",
+                debugUrl = RemoteDebug.IsOpen ? $"http://{RemoteDebug.Bind}:{RemoteDebug.Port}" : "",
                 update,
                 r.ExitHint
             }, new JsonSerializerOptions { WriteIndented = true }));
@@ -160,7 +158,7 @@ internal static class Program
             Console.WriteLine("token:   " + r.TokenDetail);
             Console.WriteLine("profile: " + r.ProfileDir);
             Console.WriteLine("debug:   " + (RemoteDebug.IsOpen
-                ? $"OPEN http://{RemoteDebug.Host}:{RemoteDebug.Port}"
+                ? $"OPEN http://{RemoteDebug.Bind}:{RemoteDebug.Port}"
                 : "closed"));
             if (update.HasValue)
                 Console.WriteLine("update:  " + (update.Value.GetProperty("update").GetBoolean()
