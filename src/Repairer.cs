@@ -140,7 +140,8 @@ internal static class Repairer {
         resp.EnsureSuccessStatusCode();
         var total = resp.Content.Headers.ContentLength ?? -1;
         using var src = resp.Content.ReadAsStream();
-        using var dst = File.Create(dest);
+        var part = dest + ".part";
+        using var dst = File.Create(part);
         var buf = new byte[256 * 1024];
         long read = 0;
         int last = -1;
@@ -156,6 +157,8 @@ internal static class Repairer {
                 }
             }
         }
+        dst.Close();
+        File.Move(part, dest, overwrite: true);
     }
 
     private static void RunInstaller(string path, Action<string> say) {

@@ -174,7 +174,7 @@ internal static class UpdateApplier
         if (!File.Exists(PackagePath))
         {
             var dl = Download(check);
-            if (dl != 0) return dl;
+            if (dl != 0 || !File.Exists(PackagePath)) return dl;
         }
         else if (check.Ok && !string.IsNullOrWhiteSpace(check.Sha256))
         {

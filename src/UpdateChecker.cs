@@ -7,7 +7,7 @@ namespace GostBrowser;
 /// <summary>Проверка обновления лаунчера по version.json на канале.</summary>
 internal sealed class UpdatePolicy
 {
-    public string BaseUrl { get; set; } = "http://203.0.113.10";
+    public string BaseUrl { get; set; } = "https://203.0.113.10";
     public bool CheckOnStart { get; set; } = true;
     public int IntervalHours { get; set; } = 24;
     public string Channel { get; set; } = "stable";
@@ -18,9 +18,9 @@ internal sealed class UpdatePolicy
 
     public static UpdatePolicy Load()
     {
-        try
+        foreach (var path in CandidatePaths())
         {
-            foreach (var path in CandidatePaths())
+            try
             {
                 if (!File.Exists(path)) continue;
                 var json = File.ReadAllText(path);
@@ -31,13 +31,13 @@ internal sealed class UpdatePolicy
                 if (p != null)
                 {
                     p.BaseUrl = (p.BaseUrl ?? "").TrimEnd('/');
-                    if (string.IsNullOrWhiteSpace(p.BaseUrl)) p.BaseUrl = "http://203.0.113.10";
+                    if (string.IsNullOrWhiteSpace(p.BaseUrl)) p.BaseUrl = "https://203.0.113.10";
                     if (p.IntervalHours < 1) p.IntervalHours = 24;
                     return p;
                 }
             }
+            catch { /* next */ }
         }
-        catch { /* defaults */ }
         return new UpdatePolicy();
     }
 

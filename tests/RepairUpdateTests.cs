@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -14,6 +17,22 @@ public class RepairUpdateTests
         box.Write("vendor/chromium-gost-release.json", $"{{\"url\": \"{url}/chromium-gost.zip\", \"zip\": \"chromium-gost.zip\"}}");
         box.Write("policies/installers.json",
             $"{{\"csp\": [\"{csp ?? url + "/CSPSetup.exe"}\"], \"cades_plugin\": [\"{plugin ?? url + "/cadesplugin.exe"}\"], \"rutoken_drivers\": [\"{url}/rtDrivers.exe\"]}}");
+    }
+
+    /// <summary>An installer address whose answer breaks off after 50002 of its 200000 bytes.</summary>
+    private static string BreaksOff()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await stream.ReadAsync(new byte[4096]);
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 200000\r\n\r\nMZ").Concat(new byte[50000]).ToArray());
+            listener.Stop();
+        });
+        return $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/CSPSetup.exe";
     }
 
     [Fact]
@@ -58,6 +77,13 @@ public class RepairUpdateTests
         Assert.True(File.Exists(Path.Combine(box.Data, "GostBrowser", "ready.json")));
         Assert.True(File.Exists(Path.Combine(box.Data, "registry", "HKEY_CURRENT_USER", "SOFTWARE", "Chromium",
             "NativeMessagingHosts", "com.gostbrowser.host", "(default)")));
+
+        // A download that breaks off midway leaves no installer to start.
+        PointAt(box, hosts.Url, csp: BreaksOff());
+        lines = box.Run("repair").Out.Split('\n');
+        Assert.Contains(lines, l => l.StartsWith("The response ended prematurely"));
+        Assert.Contains(lines, l => l.StartsWith("CSP: официальный файл без входа"));
+        Assert.DoesNotContain("Запускаю установщик (Windows спросит разрешение): CSPSetup.exe", lines);
     }
 
     [Fact]
