@@ -176,10 +176,10 @@ internal static class NexoWebServer
             return;
         }
 
-        var rel2 = rel.TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
-        var file = string.IsNullOrEmpty(rel2)
+        var relFile = rel.TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
+        var file = string.IsNullOrEmpty(relFile)
             ? Path.Combine(root, "index.html")
-            : Path.GetFullPath(Path.Combine(root, rel2));
+            : Path.GetFullPath(Path.Combine(root, relFile));
         var rootFull = Path.GetFullPath(root);
         // Defence in depth: after GetFullPath resolves the path, it must still lie under the root.
         if (!file.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))

@@ -18,15 +18,15 @@ internal static class Repairer {
         Directory.CreateDirectory(Paths.CacheDir);
         var urls = LoadUrls();
 
-        var r0 = Diagnostics.Collect(Paths.FindEngine(), Paths.ProfileDir);
-        if (!r0.EngineOk) {
+        var atStart = Diagnostics.Collect(Paths.FindEngine(), Paths.ProfileDir);
+        if (!atStart.EngineOk) {
             Say(log, "Скачиваю Chromium-Gost…");
             try { InstallEngine(s => Say(log, s)); }
             catch (Exception ex) { Say(log, "Движок: " + ex.Message); }
         }
 
-        var r1 = Diagnostics.Collect(Paths.FindEngine(), Paths.ProfileDir);
-        if (!r1.CspOk) {
+        var afterEngine = Diagnostics.Collect(Paths.FindEngine(), Paths.ProfileDir);
+        if (!afterEngine.CspOk) {
             Say(log, "Ставлю КриптоПро CSP…");
             var local =
                 FindLocalInstaller("*CSPSetup*.exe", "*CryptoPro*CSP*.exe", "*cspsetup*.exe")
@@ -38,8 +38,8 @@ internal static class Repairer {
             }
         }
 
-        var r2 = Diagnostics.Collect(Paths.FindEngine(), Paths.ProfileDir);
-        if (!r2.PluginOk) {
+        var afterCsp = Diagnostics.Collect(Paths.FindEngine(), Paths.ProfileDir);
+        if (!afterCsp.PluginOk) {
             Say(log, "Ставлю CAdES-плагин…");
             var local =
                 FindLocalInstaller("*cadesplugin*.exe", "*CadesPlugIn*.exe", "*cades*plugin*.exe")
@@ -51,8 +51,8 @@ internal static class Repairer {
             }
         }
 
-        var r3 = Diagnostics.Collect(Paths.FindEngine(), Paths.ProfileDir);
-        if (!r3.TokenReaderOk && !r3.TokenSoftwareOk) {
+        var afterPlugin = Diagnostics.Collect(Paths.FindEngine(), Paths.ProfileDir);
+        if (!afterPlugin.TokenReaderOk && !afterPlugin.TokenSoftwareOk) {
             Say(log, "Ставлю драйверы Рутокен (ридер)…");
             var local =
                 FindLocalInstaller("*rtDrivers*.exe", "*Rutoken*.exe")
@@ -62,7 +62,7 @@ internal static class Repairer {
             } else {
                 Say(log, "Драйвер токена не скачался. Вставь носитель в USB — ридер часто появляется сам.");
             }
-        } else if (!r3.TokenReaderOk) {
+        } else if (!afterPlugin.TokenReaderOk) {
             Say(log, "ПО токена есть, носитель не виден. Вставь JaCarta/Rutoken в USB.");
         }
 

@@ -137,9 +137,9 @@ internal static class UpdateChecker
 
         var av = Assembly.GetExecutingAssembly().GetName().Version;
         var semver = av is null ? "0.1.0" : $"{av.Major}.{av.Minor}.{av.Build}";
-        var code2 = av is null ? 1 : Math.Max(av.Major * 10000 + av.Minor * 100 + av.Build, 1);
-        if (semver.StartsWith("0.1.", StringComparison.Ordinal)) code2 = 1;
-        return new LocalVersion { VersionCode = code2, VersionName = semver, Source = "assembly" };
+        var assemblyCode = av is null ? 1 : Math.Max(av.Major * 10000 + av.Minor * 100 + av.Build, 1);
+        if (semver.StartsWith("0.1.", StringComparison.Ordinal)) assemblyCode = 1;
+        return new LocalVersion { VersionCode = assemblyCode, VersionName = semver, Source = "assembly" };
     }
 
     private static IEnumerable<string> LocalManifestPaths()
