@@ -16,9 +16,9 @@ internal static class NexoWebServer
     private const string ProbePath = "/__gostbrowser";
     /// <summary>
     /// A named mutex in the Local namespace allows one server per session; the port is part of the
-    /// name, so it must change together with Port.
+    /// name.
     /// </summary>
-    private static readonly Mutex Mutex = new(false, @"Local\GostBrowserNexoWeb18732");
+    private static readonly Mutex Mutex = new(false, @"Local\GostBrowserNexoWeb" + Port);
 
     public static string? FindRoot()
     {
